@@ -141,7 +141,7 @@ public sealed class ContinuePage : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        center.Children.Add(LocalAssets.BrandMark(36, markOnly: false));
+        center.Children.Add(LocalAssets.BrandMark(36, showName: true));
         center.Children.Add(new TextBlock
         {
             Text = title,

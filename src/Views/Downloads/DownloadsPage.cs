@@ -12,15 +12,10 @@ using WinRT.Interop;
 using GalriTo.Core;
 using GalriTo.Core.Models;
 using GalriTo.Core.Player;
-using GalriTo.Core.Player.Backends;
-using GalriTo.Core.Security;
 using GalriTo.Core.Services;
-using GalriTo.Core.Services.Streaming;
 using GalriTo.Core.Branding;
-using GalriTo.Core.Updates;
 using GalriTo.Core.Xtream;
 using GalriTo.Controls;
-using GalriTo.Platform.Windows.Media;
 using GalriTo.ViewModels;
 using GalriTo.Views.Continue;
 
