@@ -9,7 +9,7 @@ using Windows.Media.Playback;
 namespace GalriTo.Views.Player;
 
 /// <summary>Plays a request's source from its start and saves the watch progress every few
-/// seconds and when the page is left.</summary>
+/// seconds and when its back button leaves it.</summary>
 public sealed class PlayerPage : UserControl
 {
     public PlayerPage(ShellViewModel shell, PlayRequest request, Action onBack)
@@ -35,17 +35,18 @@ public sealed class PlayerPage : UserControl
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         timer.Tick += (_, _) => SaveProgress();
         timer.Start();
-        Unloaded += (_, _) =>
+        void Leave()
         {
             timer.Stop();
             SaveProgress();
             player.Dispose();
-        };
+            onBack();
+        }
 
         var root = new Grid();
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        root.Children.Add(ContinuePage.Pill(shell, request.Channel.Name, onBack));
+        root.Children.Add(ContinuePage.Pill(shell, request.Channel.Name, Leave));
         Grid.SetRow(element, 1);
         root.Children.Add(element);
         Content = root;
