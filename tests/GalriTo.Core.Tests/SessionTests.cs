@@ -58,9 +58,8 @@ public class SessionTests
         };
 
         downloads.Enqueue(movie);
-        await StubLibrary.Until(() => paused == 1);
+        await StubLibrary.Until(() => downloads.Items.Single().Status == DownloadStatus.Paused);
         string id = downloads.Items.Single().Id;
-        Assert.Equal(DownloadStatus.Paused, downloads.Items.Single().Status);
         downloads.Resume(id);
         await StubLibrary.Until(() => downloads.Items.Single().Status == DownloadStatus.Completed);
         string file = downloads.CompletedFileOf(movie)!;
@@ -72,7 +71,7 @@ public class SessionTests
 
         paused = 0;
         downloads.Enqueue(movie);
-        await StubLibrary.Until(() => paused == 1);
+        await StubLibrary.Until(() => downloads.Items.Single().Status == DownloadStatus.Paused);
         downloads.Cancel(id);
         Assert.Equal(DownloadStatus.Cancelled, downloads.Items.Single().Status);
         Assert.False(File.Exists(file));
