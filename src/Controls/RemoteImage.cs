@@ -112,6 +112,12 @@ public sealed class RemoteImage : UserControl
     {
         if (d is RemoteImage r && r._ready)
             _ = r.LoadAsync();
+        else if (d is RemoteImage unloaded)
+        {
+            // drop the old Url's image and any load of it, so Loaded loads the new one
+            Interlocked.Increment(ref unloaded._loadGeneration);
+            unloaded.ShowEmpty();
+        }
     }
 
     private bool _ready;

@@ -78,11 +78,12 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task Download_OfAMissingFile_Fails()
+    public async Task Download_OfAMissingFileOrWithNoAddress_Fails_AndTheNextStarts()
     {
         using var library = new StubLibrary();
         var session = new AppSession(library.Root);
 
+        session.Downloads.Enqueue(new Channel { StreamId = 98, Name = "No address" });
         session.Downloads.Enqueue(new Channel
         {
             StreamId = 99,
@@ -90,7 +91,7 @@ public class SessionTests
             StreamUrl = $"{library.Server.Url}/movie/{StubLibrary.User}/{StubLibrary.Password}/99.mp4",
         });
 
-        await StubLibrary.Until(() => session.Downloads.Items.Single().Status == DownloadStatus.Failed);
+        await StubLibrary.Until(() => session.Downloads.Items.All(i => i.Status == DownloadStatus.Failed));
     }
 
     [Fact]

@@ -172,9 +172,9 @@ public sealed class DownloadManager
 
     private async Task TransferAsync(DownloadItem item, CancellationToken token)
     {
-        Save();
         try
         {
+            Save();
             string path = PathOf(item);
             long existing = File.Exists(path) ? new FileInfo(path).Length : 0;
             using var request = new HttpRequestMessage(HttpMethod.Get, item.Channel.StreamUrl);
@@ -216,7 +216,7 @@ public sealed class DownloadManager
         {
             Finish(item, null);
         }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException)
+        catch (Exception)
         {
             Finish(item, DownloadStatus.Failed);
         }
