@@ -48,7 +48,7 @@ public sealed class ContinuePage : UserControl
         {
             if (BrandConfig.UsePosterLayout)
             {
-                var wrap = PosterWrap.Create(168, 248);
+                var wrap = PosterWrap.Create(PosterTile.CellWidth, PosterTile.CellHeight);
                 var panel = PosterWrap.PanelOf(wrap);
                 foreach (var item in items)
                 {

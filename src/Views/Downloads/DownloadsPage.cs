@@ -57,7 +57,7 @@ public sealed class DownloadsPage : UserControl
             Grid.SetRow(_empty, 1);
             root.Children.Add(_empty);
 
-            _posterScroller = PosterWrap.Create(168, 300);
+            _posterScroller = PosterWrap.Create(PosterTile.CellWidth, PosterTile.DownloadCellHeight);
             _grid = PosterWrap.PanelOf(_posterScroller);
             Grid.SetRow(_posterScroller, 1);
             root.Children.Add(_posterScroller);
