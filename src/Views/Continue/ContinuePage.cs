@@ -52,12 +52,11 @@ public sealed class ContinuePage : UserControl
                 var panel = PosterWrap.PanelOf(wrap);
                 foreach (var item in items)
                 {
-                    var captured = item;
                     panel.Children.Add(new PosterTile(
-                        captured.Channel.Name,
-                        PosterTile.UrlFor(captured.Channel, shell.Session.Library),
-                        captured.FractionComplete,
-                        () => shell.RequestPlay(captured.Channel, resumeVod: true)));
+                        item.Channel.Name,
+                        PosterTile.UrlFor(item.Channel, shell.Session.Library),
+                        item.FractionComplete,
+                        () => shell.RequestPlay(item.Channel, resumeVod: true)));
                 }
                 Grid.SetRow(wrap, 1);
                 root.Children.Add(wrap);
@@ -67,7 +66,6 @@ public sealed class ContinuePage : UserControl
                 var stack = new StackPanel { Spacing = 12, Margin = new Microsoft.UI.Xaml.Thickness(40, 0, 40, 24) };
                 foreach (var item in items)
                 {
-                    var captured = item;
                     var row = new Border
                     {
                         Background = (Brush)Application.Current.Resources["BrushCard"],
@@ -82,11 +80,11 @@ public sealed class ContinuePage : UserControl
                     var info = new StackPanel { Spacing = 8 };
                     info.Children.Add(new TextBlock
                     {
-                        Text = captured.Channel.Name,
+                        Text = item.Channel.Name,
                         FontWeight = FontWeights.Bold,
                         FontSize = 18,
                     });
-                    info.Children.Add(new Controls.SimpleProgressBar { Height = 8, Value = captured.FractionComplete });
+                    info.Children.Add(new Controls.SimpleProgressBar { Height = 8, Value = item.FractionComplete });
                     g.Children.Add(info);
                     var play = new Button
                     {
@@ -95,7 +93,7 @@ public sealed class ContinuePage : UserControl
                         Width = 120,
                         Margin = new Microsoft.UI.Xaml.Thickness(12, 0, 0, 0),
                     };
-                    play.Click += (_, _) => shell.RequestPlay(captured.Channel, resumeVod: true);
+                    play.Click += (_, _) => shell.RequestPlay(item.Channel, resumeVod: true);
                     Grid.SetColumn(play, 1);
                     g.Children.Add(play);
                     row.Child = g;

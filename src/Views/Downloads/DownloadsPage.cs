@@ -179,16 +179,15 @@ public sealed class DownloadsPage : UserControl
 
         foreach (var item in items.ToList())
         {
-            var captured = item;
             var icons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
             var tile = new PosterTile(
-                captured.Channel.Name,
-                PosterTile.UrlFor(captured.Channel, _shell.Session.Library),
-                captured.Progress,
+                item.Channel.Name,
+                PosterTile.UrlFor(item.Channel, _shell.Session.Library),
+                item.Progress,
                 () =>
                 {
-                    if (captured.Status == DownloadStatus.Completed)
-                        _shell.RequestPlay(captured.Channel, true);
+                    if (item.Status == DownloadStatus.Completed)
+                        _shell.RequestPlay(item.Channel, true);
                 },
                 icons);
             _grid.Children.Add(tile);
